@@ -4,6 +4,18 @@ public partial class ILInterpreter
 {
 	private sealed partial class Int32Value : Frame
 	{
+		private int int32Value;
+
+		public Int32Value(int value)
+		{
+			this.int32Value = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.int32Value;
+		}
+
 		/// <summary>
 		/// Returns the same 32 bits reinterpreted as unsigned, so -1 becomes 4294967295. No check
 		/// is made.
@@ -92,6 +104,11 @@ public partial class ILInterpreter
 	private sealed partial class Int64Value : Frame
 	{
 		private long int64Value;
+
+		public Int64Value(long value)
+		{
+			this.int64Value = value;
+		}
 
 		public override Type GetValueType()
 		{
@@ -269,6 +286,11 @@ public partial class ILInterpreter
 	{
 		private float singleValue;
 
+		public SingleValue(float value)
+		{
+			this.singleValue = value;
+		}
+
 		public override Type GetValueType()
 		{
 			return typeof(float);
@@ -403,6 +425,8 @@ public partial class ILInterpreter
 				return ((!isUnsigned) ? checked((short)this.singleValue) : checked((short)(uint)this.singleValue));
 			case TypeCode.Int32:
 				return checked((int)this.singleValue);
+			case TypeCode.Int64:
+				return checked((long)this.singleValue);
 			case TypeCode.Byte:
 				return checked((byte)this.singleValue);
 			case TypeCode.UInt16:
@@ -525,6 +549,471 @@ public partial class ILInterpreter
 		public override UIntPtr ToUIntPtr()
 		{
 			return (IntPtr.Size == 4) ? new UIntPtr((uint)this.doubleValue) : new UIntPtr((ulong)this.doubleValue);
+		}
+
+		public override object ConvertTo(Type targetType, bool isUnsigned)
+		{
+			if (targetType == typeof(IntPtr))
+			{
+				return new IntPtr(checked((long)this.doubleValue));
+			}
+			if (targetType == typeof(UIntPtr))
+			{
+				return new UIntPtr(checked((ulong)this.doubleValue));
+			}
+			switch (Type.GetTypeCode(targetType))
+			{
+			case TypeCode.SByte:
+				return ((!isUnsigned) ? checked((sbyte)this.doubleValue) : checked((sbyte)(uint)this.doubleValue));
+			case TypeCode.Int16:
+				return ((!isUnsigned) ? checked((short)this.doubleValue) : checked((short)(uint)this.doubleValue));
+			case TypeCode.Int32:
+				return checked((int)this.doubleValue);
+			case TypeCode.Int64:
+				return checked((long)this.doubleValue);
+			case TypeCode.Byte:
+				return checked((byte)this.doubleValue);
+			case TypeCode.UInt16:
+				return checked((ushort)this.doubleValue);
+			case TypeCode.UInt32:
+				return checked((uint)this.doubleValue);
+			case TypeCode.UInt64:
+				return checked((ulong)this.doubleValue);
+			default:
+				throw new ArgumentException();
+			}
+		}
+	}
+
+	private abstract class Operand
+	{
+		public abstract Type GetValueType();
+		public abstract TypeCode GetTypeCode();
+		public abstract Operand Unwrap();
+		public abstract Operand Clone();
+		public abstract object GetValue();
+		public abstract void SetValue(object value);
+		public abstract bool ToBoolean();
+		public abstract char ToChar();
+		public abstract sbyte ToSByte();
+		public abstract byte ToByte();
+		public abstract short ToInt16();
+		public abstract ushort ToUInt16();
+		public abstract int ToInt322();
+		public abstract uint ToUInt32();
+		public abstract long ToInt642();
+		public abstract ulong ToUInt64();
+		public abstract float ToSingle();
+		public abstract double ToDouble();
+		public abstract IntPtr ToIntPtr();
+		public abstract UIntPtr ToUIntPtr();
+		public abstract object ConvertTo(Type targetType, bool isUnsigned);
+	}
+
+	private abstract class Frame : Operand
+	{
+		public override Type GetValueType()
+		{
+			object value = this.GetValue();
+			return (value == null) ? typeof(object) : value.GetType();
+		}
+
+		/// <summary>
+		/// Answers the evaluation-stack class: Int32 for the types up to uint and enums over them,
+		/// Int64 for long and ulong, the native size for IntPtr and UIntPtr, else Object.
+		/// </summary>
+		public override TypeCode GetTypeCode()
+		{
+			Type type = this.GetValueType();
+			if (type == typeof(IntPtr) || type == typeof(UIntPtr))
+			{
+				return (IntPtr.Size == 4) ? TypeCode.Int32 : TypeCode.Int64;
+			}
+			TypeCode typeCode = Type.GetTypeCode(type);
+			if (typeCode >= TypeCode.Boolean && typeCode <= TypeCode.UInt32)
+			{
+				return TypeCode.Int32;
+			}
+			return (typeCode == TypeCode.Int64 || typeCode == TypeCode.UInt64) ? TypeCode.Int64 : TypeCode.Object;
+		}
+
+		public override Operand Unwrap()
+		{
+			return this;
+		}
+
+		public override Operand Clone()
+		{
+			return (Operand)this.MemberwiseClone();
+		}
+
+		public override void SetValue(object value)
+		{
+			throw new NotSupportedException();
+		}
+
+		public override bool ToBoolean()
+		{
+			return (this.GetTypeCode() == TypeCode.Object) ? (this.GetValue() != null) : (this.ToInt642() != 0L);
+		}
+
+		public override char ToChar()
+		{
+			return (char)this.ToInt642();
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.ToInt642();
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)this.ToInt642();
+		}
+
+		public override short ToInt16()
+		{
+			return (short)this.ToInt642();
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)this.ToInt642();
+		}
+
+		public override int ToInt322()
+		{
+			return (int)this.ToInt642();
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)this.ToInt642();
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)this.ToInt642();
+		}
+
+		public override float ToSingle()
+		{
+			return (float)this.ToInt642();
+		}
+
+		public override double ToDouble()
+		{
+			return (double)this.ToInt642();
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			return (IntPtr)this.ToInt642();
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return (UIntPtr)this.ToUInt64();
+		}
+
+		/// <summary>
+		/// Integer holders of the widths up to 64 bits are read unchecked; a ulong is read by its bits.
+		/// </summary>
+		public override long ToInt642()
+		{
+			object value = this.GetValue();
+			return (Type.GetTypeCode(this.GetValueType()) == TypeCode.UInt64) ? (long)Convert.ToUInt64(value) : Convert.ToInt64(value);
+		}
+
+		/// <summary>
+		/// Converts as an Int32Value or Int64Value of the same bits, by the stack class.
+		/// </summary>
+		public override object ConvertTo(Type targetType, bool isUnsigned)
+		{
+			Operand operand = (this.GetTypeCode() == TypeCode.Int32) ? new Int32Value(this.ToInt322()) : (Operand)new Int64Value(this.ToInt642());
+			return operand.ConvertTo(targetType, isUnsigned);
+		}
+
+		/// <summary>
+		/// Gives the held string, or null for a null value.
+		/// </summary>
+		public override string ToString()
+		{
+			object value = this.GetValue();
+			return (value == null) ? null : value.ToString();
+		}
+	}
+
+	private sealed class BooleanValue : Frame
+	{
+		private bool booleanValue;
+
+		public BooleanValue(bool value)
+		{
+			this.booleanValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.booleanValue;
+		}
+	}
+
+	private sealed class CharValue : Frame
+	{
+		private char charValue;
+
+		public CharValue(char value)
+		{
+			this.charValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.charValue;
+		}
+	}
+
+	private sealed class SByteValue : Frame
+	{
+		private sbyte sbyteValue;
+
+		public SByteValue(sbyte value)
+		{
+			this.sbyteValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.sbyteValue;
+		}
+	}
+
+	private sealed class ByteValue : Frame
+	{
+		private byte byteValue;
+
+		public ByteValue(byte value)
+		{
+			this.byteValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.byteValue;
+		}
+	}
+
+	private sealed class Int16Value : Frame
+	{
+		private short int16Value;
+
+		public Int16Value(short value)
+		{
+			this.int16Value = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.int16Value;
+		}
+	}
+
+	private sealed class UInt16Value : Frame
+	{
+		private ushort uint16Value;
+
+		public UInt16Value(ushort value)
+		{
+			this.uint16Value = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.uint16Value;
+		}
+	}
+
+	private sealed class UInt32Value : Frame
+	{
+		private uint uint32Value;
+
+		public UInt32Value(uint value)
+		{
+			this.uint32Value = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.uint32Value;
+		}
+	}
+
+	private sealed class UInt64Value : Frame
+	{
+		private ulong uint64Value;
+
+		public UInt64Value(ulong value)
+		{
+			this.uint64Value = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.uint64Value;
+		}
+
+		public override float ToSingle()
+		{
+			return (float)this.uint64Value;
+		}
+
+		public override double ToDouble()
+		{
+			return (double)this.uint64Value;
+		}
+	}
+
+	private sealed class StringValue : Frame
+	{
+		private string stringValue;
+
+		public StringValue(string value)
+		{
+			this.stringValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.stringValue;
+		}
+	}
+
+	private sealed class IntPtrAccessor : Frame
+	{
+		private IntPtr intPtrValue;
+
+		public IntPtrAccessor(IntPtr value)
+		{
+			this.intPtrValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.intPtrValue;
+		}
+
+		public override long ToInt642()
+		{
+			return (long)this.intPtrValue;
+		}
+	}
+
+	private sealed class NativeUIntValue : Frame
+	{
+		private UIntPtr uintPtrValue;
+
+		public NativeUIntValue(UIntPtr value)
+		{
+			this.uintPtrValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.uintPtrValue;
+		}
+
+		public override long ToInt642()
+		{
+			return (long)(ulong)this.uintPtrValue;
+		}
+	}
+
+	private sealed class HandleValue : Frame
+	{
+		private object handleValue;
+
+		public HandleValue(object value)
+		{
+			this.handleValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.handleValue;
+		}
+	}
+
+	private sealed class ArrayValue : Frame
+	{
+		private Array arrayValue;
+
+		public ArrayValue(Array value)
+		{
+			this.arrayValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.arrayValue;
+		}
+	}
+
+	private sealed class PointerValue : Frame
+	{
+		private object pointerValue;
+		private Type pointerType;
+
+		public PointerValue(object value, Type type)
+		{
+			this.pointerValue = value;
+			this.pointerType = type;
+		}
+
+		public override Type GetValueType()
+		{
+			return this.pointerType;
+		}
+
+		public override object GetValue()
+		{
+			return this.pointerValue;
+		}
+	}
+
+	private sealed class ObjectValue : Frame
+	{
+		private object objectValue;
+
+		public ObjectValue(object value)
+		{
+			this.objectValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.objectValue;
+		}
+
+		public override TypeCode GetTypeCode()
+		{
+			return TypeCode.Object;
+		}
+	}
+
+	private sealed class EnumAccessor : Frame
+	{
+		private Enum enumValue;
+
+		public EnumAccessor(Enum value)
+		{
+			this.enumValue = value;
+		}
+
+		public override object GetValue()
+		{
+			return this.enumValue;
 		}
 	}
 }

@@ -3,6 +3,21 @@ using System.Reflection;
 
 public partial class ILInterpreter
 {
+    /// <summary>
+    /// Object if either side is an object, else the wider side: Int32, Int64, Single and Double
+    /// stand in that order in TypeCode.
+    /// </summary>
+    private TypeCode ResolveBinaryNumericType(Operand left, Operand right)
+    {
+        TypeCode leftType = left.GetTypeCode();
+        TypeCode rightType = right.GetTypeCode();
+        if (leftType == TypeCode.Object || rightType == TypeCode.Object)
+        {
+            return TypeCode.Object;
+        }
+        return leftType > rightType ? leftType : rightType;
+    }
+
     private Operand BitwiseOr(Operand left, Operand right)
     {
         switch (ResolveBinaryNumericType(left, right))
