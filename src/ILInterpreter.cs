@@ -1,8 +1,234 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 
 public partial class ILInterpreter
 {
+    private static readonly Dictionary<short, OpCode> opCodes = typeof(OpCodes).GetFields()
+        .Select(field => (OpCode)field.GetValue(null)).ToDictionary(opCode => opCode.Value);
+
+    private static readonly Dictionary<string, Type> conversionTypes = new Dictionary<string, Type>
+    {
+        { "conv.i1", typeof(sbyte) }, { "conv.i2", typeof(short) }, { "conv.i4", typeof(int) },
+        { "conv.i8", typeof(long) }, { "conv.u1", typeof(byte) }, { "conv.u2", typeof(ushort) },
+        { "conv.u4", typeof(uint) }, { "conv.u8", typeof(ulong) }, { "conv.r4", typeof(float) },
+        { "conv.r8", typeof(double) }, { "conv.r", typeof(double) }, { "conv.i", typeof(IntPtr) },
+        { "conv.u", typeof(UIntPtr) }
+    };
+
+    /// <summary>
+    /// Runs the method's own IL, like MethodInfo.Invoke: the target comes first for an instance
+    /// method, and a void method returns null.
+    /// </summary>
+    public object Invoke(MethodInfo method, object target, params object[] arguments)
+    {
+        MethodBody body = method.GetMethodBody();
+        byte[] il = body.GetILAsByteArray();
+        List<Type> argumentTypes = method.GetParameters().Select(parameter => parameter.ParameterType).ToList();
+        List<object> values = new List<object>(arguments ?? new object[0]);
+        if (!method.IsStatic)
+        {
+            argumentTypes.Insert(0, method.DeclaringType);
+            values.Insert(0, target);
+        }
+        Operand[] argumentValues = argumentTypes.Select((type, index) => FromObject(values[index], type)).ToArray();
+        Type[] localTypes = body.LocalVariables.Select(local => local.LocalType).ToArray();
+        Operand[] locals = localTypes.Select(type => FromObject(null, type)).ToArray();
+        Stack<Operand> stack = new Stack<Operand>();
+        int position = 0;
+        while (true)
+        {
+            short code = il[position++];
+            if (code == 0xFE)
+            {
+                code = (short)(0xFE00 | il[position++]);
+            }
+            OpCode opCode = opCodes[code];
+            long operand = ReadOperand(il, ref position, opCode.OperandType);
+
+            // The short forms run as their long ones: ldarg.1 as ldarg 1, br.s as br.
+            string name = opCode.Name;
+            int dot = name.LastIndexOf('.');
+            string suffix = name.Substring(dot + 1);
+            if (suffix == "s" || suffix == "m1" || (suffix.Length == 1 && char.IsDigit(suffix[0])))
+            {
+                if (suffix != "s")
+                {
+                    operand = suffix == "m1" ? -1 : suffix[0] - '0';
+                }
+                name = name.Substring(0, dot);
+            }
+
+            Operand right;
+            switch (name)
+            {
+                case "nop":
+                    break;
+                case "ldarg":
+                    stack.Push(argumentValues[operand]);
+                    break;
+                case "starg":
+                    argumentValues[operand] = FromObject(stack.Pop(), argumentTypes[(int)operand]);
+                    break;
+                case "ldloc":
+                    stack.Push(locals[operand]);
+                    break;
+                case "stloc":
+                    locals[operand] = FromObject(stack.Pop(), localTypes[operand]);
+                    break;
+                case "ldc.i4":
+                    stack.Push(new Int32Value((int)operand));
+                    break;
+                case "ldc.i8":
+                    stack.Push(new Int64Value(operand));
+                    break;
+                case "ldc.r4":
+                    stack.Push(new SingleValue(BitConverter.Int32BitsToSingle((int)operand)));
+                    break;
+                case "ldc.r8":
+                    stack.Push(new DoubleValue(BitConverter.Int64BitsToDouble(operand)));
+                    break;
+                case "ldnull":
+                    stack.Push(new ObjectValue(null));
+                    break;
+                case "dup":
+                    stack.Push(stack.Peek().Clone());
+                    break;
+                case "pop":
+                    stack.Pop();
+                    break;
+                case "ret":
+                    return method.ReturnType == typeof(void) ? null : FromObject(stack.Pop(), method.ReturnType).GetValue();
+                case "br":
+                    position += (int)operand;
+                    break;
+                case "brtrue":
+                case "brfalse":
+                    if (stack.Pop().ToBoolean() == (name == "brtrue"))
+                    {
+                        position += (int)operand;
+                    }
+                    break;
+                case "and":
+                    right = stack.Pop();
+                    stack.Push(BitwiseAnd(stack.Pop(), right));
+                    break;
+                case "or":
+                    right = stack.Pop();
+                    stack.Push(BitwiseOr(stack.Pop(), right));
+                    break;
+                case "not":
+                    stack.Push(BitwiseNot(stack.Pop()));
+                    break;
+                case "neg":
+                    stack.Push(Negate(stack.Pop()));
+                    break;
+                case "shl":
+                    right = stack.Pop();
+                    stack.Push(ShiftLeft(stack.Pop(), right));
+                    break;
+                case "shr":
+                case "shr.un":
+                    right = stack.Pop();
+                    stack.Push(ShiftRight(stack.Pop(), right, name == "shr.un"));
+                    break;
+                case "ceq":
+                case "cgt":
+                case "cgt.un":
+                case "clt":
+                case "clt.un":
+                    right = stack.Pop();
+                    stack.Push(new Int32Value(Holds(name, Compare(stack.Pop(), right, name.EndsWith(".un"), 1)) ? 1 : 0));
+                    break;
+                case "beq":
+                case "bne.un":
+                case "bge":
+                case "bge.un":
+                case "bgt":
+                case "bgt.un":
+                case "ble":
+                case "ble.un":
+                case "blt":
+                case "blt.un":
+                    right = stack.Pop();
+                    if (Holds(name, Compare(stack.Pop(), right, name.EndsWith(".un"), 1)))
+                    {
+                        position += (int)operand;
+                    }
+                    break;
+                default:
+                    Type type;
+                    if (!conversionTypes.TryGetValue(name.Replace("ovf.", "").Replace(".un", ""), out type))
+                    {
+                        throw new NotSupportedException(opCode.Name);
+                    }
+                    Operand value = stack.Pop();
+                    if (name.StartsWith("conv.ovf."))
+                    {
+                        stack.Push(FromObject(value.ConvertTo(type, name.EndsWith(".un")), type));
+                    }
+                    else
+                    {
+                        bool unsigned = name == "conv.u8" || name == "conv.u" || name == "conv.r.un";
+                        stack.Push(FromObject(unsigned ? value.Unwrap() : value, type));
+                    }
+                    break;
+            }
+        }
+    }
+
+    private static long ReadOperand(byte[] il, ref int position, OperandType type)
+    {
+        long operand;
+        switch (type)
+        {
+            case OperandType.InlineNone:
+                return 0;
+            case OperandType.ShortInlineVar:
+                return il[position++];
+            case OperandType.ShortInlineI:
+            case OperandType.ShortInlineBrTarget:
+                return (sbyte)il[position++];
+            case OperandType.InlineVar:
+                operand = BitConverter.ToUInt16(il, position);
+                position += 2;
+                return operand;
+            case OperandType.InlineI8:
+            case OperandType.InlineR:
+                operand = BitConverter.ToInt64(il, position);
+                position += 8;
+                return operand;
+            default:
+                operand = BitConverter.ToInt32(il, position);
+                position += 4;
+                return operand;
+        }
+    }
+
+    /// <summary>
+    /// Reads the relation from the opcode name (ceq, bne.un, bge ...) and tests Compare's result.
+    /// </summary>
+    private static bool Holds(string name, int result)
+    {
+        switch (name.Substring(1, 2))
+        {
+            case "eq":
+                return result == 0;
+            case "ne":
+                return result != 0;
+            case "gt":
+                return result > 0;
+            case "ge":
+                return result >= 0;
+            case "lt":
+                return result < 0;
+            default:
+                return result <= 0;
+        }
+    }
+
     /// <summary>
     /// Object if either side is an object, else the wider side: Int32, Int64, Single and Double
     /// stand in that order in TypeCode.
