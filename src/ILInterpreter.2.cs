@@ -87,7 +87,7 @@ public partial class ILInterpreter
 					result = ((!isUnsigned) ? checked((uint)this.int32Value) : ((uint)this.int32Value));
 					break;
 				case TypeCode.UInt64:
-					result = ((!isUnsigned) ? checked((uint)this.int32Value) : ((uint)this.int32Value));
+					result = ((!isUnsigned) ? checked((ulong)this.int32Value) : ((ulong)(uint)this.int32Value));
 					break;
 				case TypeCode.Double:
 					// In unsigned mode, -1 converts to 4294967295.0.
