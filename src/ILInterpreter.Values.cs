@@ -32,9 +32,8 @@ public partial class ILInterpreter
 		/// </summary>
 		public override object ConvertTo(Type targetType, bool isUnsigned)
 		{
-			Type type = targetType;
 			object result;
-			if (type == typeof(IntPtr))
+			if (targetType == typeof(IntPtr))
 			{
 				if (IntPtr.Size == 4)
 				{
@@ -50,7 +49,7 @@ public partial class ILInterpreter
 					result = ((!isUnsigned) ? new IntPtr((long)this.int32Value) : new IntPtr((long)((uint)this.int32Value)));
 				}
 			}
-			else if (type == typeof(UIntPtr))
+			else if (targetType == typeof(UIntPtr))
 			{
 				// In signed mode a negative value throws. In unsigned mode the same bits pass
 				// through, so -1 becomes 0xFFFFFFFF.
@@ -58,8 +57,7 @@ public partial class ILInterpreter
 			}
 			else
 			{
-				TypeCode typeCode = Type.GetTypeCode(type);
-				switch (typeCode)
+				switch (Type.GetTypeCode(targetType))
 				{
 				case TypeCode.SByte:
 					// Unsigned mode reinterprets first, so -1 becomes 4294967295 and overflows
@@ -130,8 +128,7 @@ public partial class ILInterpreter
 
 		public override Operand Clone()
 		{
-			long int64Value = this.int64Value;
-			return new Int64Value(int64Value);
+			return new Int64Value(this.int64Value);
 		}
 
 		public override object GetValue()
@@ -224,17 +221,16 @@ public partial class ILInterpreter
 		/// </summary>
 		public override object ConvertTo(Type targetType, bool isUnsigned)
 		{
-			Type type = targetType;
 			object result;
-			if (type == typeof(IntPtr))
+			if (targetType == typeof(IntPtr))
 			{
 				// In unsigned mode a negative source reads as a value above long.MaxValue and
 				// throws. The IntPtr conversion then throws again on a 32-bit process if the value
 				// does not fit.
-				long x = (!isUnsigned) ? this.int64Value : checked((long)((ulong)this.int64Value));
-				result = (IntPtr)x;
+				long value = (!isUnsigned) ? this.int64Value : checked((long)((ulong)this.int64Value));
+				result = (IntPtr)value;
 			}
-			else if (type == typeof(UIntPtr))
+			else if (targetType == typeof(UIntPtr))
 			{
 				// In signed mode a negative value throws. In unsigned mode the bits are kept, so
 				// -1 becomes ulong.MaxValue.
@@ -243,8 +239,7 @@ public partial class ILInterpreter
 			}
 			else
 			{
-				TypeCode typeCode;
-				switch (typeCode = Type.GetTypeCode(targetType))
+				switch (Type.GetTypeCode(targetType))
 				{
 				case TypeCode.SByte:
 					result = ((!isUnsigned) ? checked((sbyte)this.int64Value) : checked((sbyte)(ulong)this.int64Value));
@@ -303,8 +298,7 @@ public partial class ILInterpreter
 
 		public override Operand Clone()
 		{
-			float singleValue = this.singleValue;
-			return new SingleValue(singleValue);
+			return new SingleValue(this.singleValue);
 		}
 
 		public override object GetValue()
@@ -401,21 +395,19 @@ public partial class ILInterpreter
 		/// </summary>
 		public override object ConvertTo(Type targetType, bool isUnsigned)
 		{
-			Type type = targetType;
-			if (type == typeof(IntPtr))
+			if (targetType == typeof(IntPtr))
 			{
 				// This always goes through long. A value beyond the 32-bit range then throws on a
 				// 32-bit process when the IntPtr is built.
 				return new IntPtr(checked((long)this.singleValue));
 			}
-			if (type == typeof(UIntPtr))
+			if (targetType == typeof(UIntPtr))
 			{
 				// Negative values throw here, even -0.5f rounds to 0 first, since truncation
 				// happens before the range check.
 				return new UIntPtr(checked((ulong)this.singleValue));
 			}
-			TypeCode typeCode;
-			switch (typeCode = Type.GetTypeCode(targetType))
+			switch (Type.GetTypeCode(targetType))
 			{
 			case TypeCode.SByte:
 				// Unsigned mode goes through uint first, so a negative float throws even when it
@@ -462,8 +454,7 @@ public partial class ILInterpreter
 
 		public override Operand Clone()
 		{
-			double doubleValue = this.doubleValue;
-			return new DoubleValue(doubleValue);
+			return new DoubleValue(this.doubleValue);
 		}
 
 		public override object GetValue()
