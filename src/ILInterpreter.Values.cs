@@ -144,7 +144,7 @@ public partial class ILInterpreter
 		public override bool ToBoolean()
 		{
 			// Any nonzero bit pattern is true, including negative values.
-			return (ulong)this.int64Value > 0uL;
+			return this.int64Value != 0L;
 		}
 
 		public override char ToChar()
@@ -196,12 +196,12 @@ public partial class ILInterpreter
 
 		public override float ToSingle()
 		{
-			return (float)this.int64Value;
+			return this.int64Value;
 		}
 
 		public override double ToDouble()
 		{
-			return (double)this.int64Value;
+			return this.int64Value;
 		}
 
 		public override IntPtr ToIntPtr()
@@ -375,7 +375,7 @@ public partial class ILInterpreter
 
 		public override double ToDouble()
 		{
-			return (double)this.singleValue;
+			return this.singleValue;
 		}
 
 		public override IntPtr ToIntPtr()
@@ -690,12 +690,12 @@ public partial class ILInterpreter
 
 		public override float ToSingle()
 		{
-			return (float)this.ToInt642();
+			return this.ToInt642();
 		}
 
 		public override double ToDouble()
 		{
-			return (double)this.ToInt642();
+			return this.ToInt642();
 		}
 
 		public override IntPtr ToIntPtr()
@@ -857,12 +857,12 @@ public partial class ILInterpreter
 
 		public override float ToSingle()
 		{
-			return (float)this.uint64Value;
+			return this.uint64Value;
 		}
 
 		public override double ToDouble()
 		{
-			return (double)this.uint64Value;
+			return this.uint64Value;
 		}
 	}
 
