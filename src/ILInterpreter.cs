@@ -393,23 +393,19 @@ public partial class ILInterpreter
             case TypeCode.Int32:
                 if (unsigned)
                 {
-                    uint unsignedValue = value.ToUInt32();
                     // Masking the count to 5 bits matches the CLR shr.un rule, so a shift by 33
                     // acts as a shift by 1.
-                    return new Int32Value((int)(unsignedValue >> (shift.ToInt322() & 31)));
+                    return new Int32Value((int)(value.ToUInt32() >> (shift.ToInt322() & 31)));
                 }
-                int signedValue = value.ToInt322();
-                return new Int32Value(signedValue >> (shift.ToInt322() & 31));
+                return new Int32Value(value.ToInt322() >> (shift.ToInt322() & 31));
             case TypeCode.Int64:
                 if (unsigned)
                 {
-                    ulong unsignedLong = value.ToUInt64();
                     // The 64-bit count keeps 6 bits, so a shift by 65 acts as a shift by 1. The
                     // count is always read as Int32, whatever its operand type.
-                    return new Int64Value((long)(unsignedLong >> (shift.ToInt322() & 63)));
+                    return new Int64Value((long)(value.ToUInt64() >> (shift.ToInt322() & 63)));
                 }
-                long signedLong = value.ToInt642();
-                return new Int64Value(signedLong >> (shift.ToInt322() & 63));
+                return new Int64Value(value.ToInt642() >> (shift.ToInt322() & 63));
             default:
                 throw new InvalidOperationException();
         }
@@ -424,11 +420,9 @@ public partial class ILInterpreter
         switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                int intValue = value.ToInt322();
-                return new Int32Value(intValue << (shift.ToInt322() & 31));
+                return new Int32Value(value.ToInt322() << (shift.ToInt322() & 31));
             case TypeCode.Int64:
-                long longValue = value.ToInt642();
-                return new Int64Value(longValue << (shift.ToInt322() & 63));
+                return new Int64Value(value.ToInt642() << (shift.ToInt322() & 63));
             default:
                 throw new InvalidOperationException();
         }
